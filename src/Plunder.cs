@@ -323,7 +323,7 @@ internal static class Plunder
         // Kept because Close clears _terminal.
         var terminal = t;
         Close(reloadStore: false);
-        var msg = new StringBuilder("\n\nPIRATE SHOP: PLUNDER (TODAY ONLY)ED\n\n");
+        var msg = new StringBuilder("\n\nPIRATE SHOP: PLUNDERED\n\n");
         foreach (var n in used) msg.Append("* ").Append(n).Append('\n');
         if (goods.Count > 0) msg.Append($"\nItems arrive on the drop ship ({terminal.numberOfItemsInDropship} on route).\n");
         // The placement hint appears only when an unlockable was actually taken.

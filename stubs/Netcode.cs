@@ -31,7 +31,11 @@ namespace Unity.Netcode
         }
 
         /// <summary>Joins as the client with the given id.</summary>
-        public void StartClient(ulong clientId) => LocalClientId = clientId;
+        public void StartClient(ulong clientId)
+        {
+            IsServer = false;
+            LocalClientId = clientId;
+        }
 
         public void AddNetworkPrefab(GameObject prefab)
         {
