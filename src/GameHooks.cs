@@ -37,3 +37,22 @@ internal static class DisconnectPatch
         State.ResetLocal();
     }
 }
+
+/// <summary>The shop ends when the ship leaves, as the HUD tells the crew.</summary>
+[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ShipLeave))]
+internal static class ShipLeavePatch
+{
+    [HarmonyPostfix]
+    private static void Postfix() => State.HostDeactivate("the ship left");
+}
+
+/// <summary>The host writes the shop's state whenever the game saves.</summary>
+[HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.SaveGame))]
+internal static class SaveGamePatch
+{
+    [HarmonyPostfix]
+    private static void Postfix(GameNetworkManager __instance)
+    {
+        if (Net.IsHost) State.Save(__instance.currentSaveFileName);
+    }
+}

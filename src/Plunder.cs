@@ -97,7 +97,7 @@ internal static class Plunder
     /// <summary>
     /// Null when no "store" keyword exists; Close then leaves the screen as it is.
     /// </summary>
-    private static TerminalNode? FindStoreNode(Terminal t) =>
+    internal static TerminalNode? FindStoreNode(Terminal t) =>
         t.terminalNodes?.allKeywords?.FirstOrDefault(k => k != null && k.word == "store")?.specialKeywordResult;
 
     private static List<Entry> BuildEntries(Terminal t)
@@ -389,3 +389,16 @@ internal static class PlunderSubmitPatch
 /// <summary>Quitting the terminal closes the view.</summary>
 [HarmonyPatch(typeof(Terminal), nameof(Terminal.QuitTerminal))]
 internal static class PlunderQuitPatch { [HarmonyPrefix] private static void Prefix() => Plunder.Close(reloadStore: false); }
+
+/// <summary>While the shop is open, the store page ends with the hint to type `plunder`.</summary>
+[HarmonyPatch(typeof(Terminal), nameof(Terminal.LoadNewNode))]
+internal static class PlunderStoreHintPatch
+{
+    [HarmonyPostfix]
+    private static void Postfix(Terminal __instance, TerminalNode node)
+    {
+        if (!State.Active || node == null || node != Plunder.FindStoreNode(__instance)) return;
+        __instance.screenText.text += Plunder.StoreHint + "\n\n";
+        __instance.currentText = __instance.screenText.text;
+    }
+}

@@ -38,7 +38,7 @@ internal static class Loader
 /// <summary>A fresh hosted game from the example, with no config or save left from before.</summary>
 public abstract class GameTest : IDisposable
 {
-    protected readonly Host Game;
+    protected Host Game;
     protected NetworkManager Network => Game.Network;
     protected static string Output => Loader.Output.ToString();
 
@@ -56,6 +56,13 @@ public abstract class GameTest : IDisposable
     {
         GameNetworkManager.Instance.Disconnect();
         Loader.Unload();
+    }
+
+    /// <summary>Leaves the game and starts it again, keeping the config and the save.</summary>
+    protected void Restart()
+    {
+        Dispose();
+        Game = new Host();
     }
 
     protected void Do(params string[] commands)
