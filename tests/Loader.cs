@@ -44,6 +44,7 @@ public abstract class GameTest : IDisposable
 
     protected GameTest(bool modMenu = true)
     {
+        Directory.CreateDirectory(Paths.ConfigPath);
         File.Delete(Loader.ConfigFile);
         File.Delete(Path.Combine(AppContext.BaseDirectory, "LCSaveFile1"));
         Loader.Output.GetStringBuilder().Clear();

@@ -13,7 +13,7 @@ public class PluginLoadTests
     [Fact]
     public void LoadingBindsTheConfigMigratesTheOldDropRateOnceLoadsTheModelAndPatches()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Loader.ConfigFile)!);
+        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         File.WriteAllText(Loader.ConfigFile, "[Drop rate]\nTarget days per drop = 15\n");
 
         string log = Loader.Load();
