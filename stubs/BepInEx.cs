@@ -94,7 +94,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue);
             if (_stored.TryGetValue((section, key), out string saved)) entry.SetSerializedValue(saved);
             _entries.Add(entry);
             Save();
@@ -114,17 +114,15 @@ namespace BepInEx.Configuration
     {
         public string Section { get; }
         public string Key { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
         protected readonly ConfigFile File;
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, string description)
+        protected ConfigEntryBase(ConfigFile file, string section, string key)
         {
             File = file;
             Section = section;
             Key = key;
-            Description = description;
         }
 
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
@@ -134,10 +132,9 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public T DefaultValue { get; }
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, description) => _value = DefaultValue = defaultValue;
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue)
+            : base(file, section, key) => _value = defaultValue;
 
         public T Value
         {

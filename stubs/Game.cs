@@ -138,7 +138,6 @@ public class Terminal : NetworkBehaviour
 {
     public TMP_InputField screenText;
     public TerminalNodesList terminalNodes;
-    public TerminalNode currentNode;
     public Item[] buyableItemsList = new Item[0];
     public List<TerminalNode> ShipDecorSelection = new List<TerminalNode>();
     public bool terminalInUse, vehicleInDropship, useCreditsCooldown;
@@ -165,7 +164,6 @@ public class Terminal : NetworkBehaviour
     public void LoadNewNode(TerminalNode node)
     {
         modifyingText = true;
-        currentNode = node;
         screenText.text = currentText = "\n\n" + node.displayText;
         textAdded = 0;
     }

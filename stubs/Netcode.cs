@@ -87,7 +87,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-        public bool HasHandler(string name) => _handlers.ContainsKey(name);
 
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced) =>
             SendNamedMessage(name, new[] { clientId }, writer, delivery);

@@ -15,10 +15,9 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public bool created;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { }
-        public bool Create() => created = true;
-        public void Release() => created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh; }

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         internal Object Copy() => (Object)MemberwiseClone();
 
@@ -251,8 +250,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
         internal override void OnCopied() => children = new List<Transform>();
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -304,7 +301,6 @@ namespace UnityEngine
         {
             Time.deltaTime = Time.unscaledDeltaTime = FrameTime;
             Time.time += FrameTime;
-            Time.frameCount++;
             Behaviour.RunFrame();
             InputSystem.Keyboard.current.ReleaseAll();
         }
@@ -315,7 +311,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Random

@@ -45,10 +45,10 @@ namespace TMPro
     public class TMP_InputField : UnityEngine.Behaviour
     {
         public string text = "";
-        public bool richText = true, focused;
+        public bool richText = true;
         public int caretPosition;
-        public void ActivateInputField() => focused = true;
-        public void Select() => focused = true;
+        public void ActivateInputField() { }
+        public void Select() { }
     }
 }
 
