@@ -31,6 +31,11 @@ public class DayEndTests : GameTest
         Assert.True(State.Active);
         Assert.Equal(new[] { "i:1" }, State.Used);
 
+        ES3.Save(SaveKey, "day|0|", SaveFile);
+        Restart();
+        Assert.True(State.Active);
+        Assert.Empty(State.Used);
+
         ES3.Save("Stats_DaysSpent", 1, SaveFile);
         Restart();
         Assert.False(State.Active);

@@ -56,6 +56,23 @@ public class PlunderTests : GameTest
     }
 
     [Fact]
+    public void UpgradesWaitForAStillShipAndItemsForRoomOnTheDropShip()
+    {
+        State.HostActivate();
+        Do("terminal", "type plunder", "key space", "key down", "key space", "key down", "key down", "key space");
+        Game.Terminal.numberOfItemsInDropship = Plunder.MaxPicks - 1;
+        StartOfRound.Instance.shipAnimator.currentStateTag = "ShipLeaving";
+        Do("enter");
+
+        Assert.Equal(new[] { 0 }, Game.Terminal.orderedItemsFromTerminal);
+        Assert.False(StartOfRound.Instance.unlockablesList.unlockables[0].hasBeenUnlockedByPlayer);
+        Assert.Equal(new[] { "i:0" }, State.Used);
+        Do("type plunder");
+        Assert.Contains("Shovel", Screen);
+        Assert.Contains("Loud horn", Screen);
+    }
+
+    [Fact]
     public void PlunderIsAnUnknownWordWhileTheShopIsClosed()
     {
         Do("terminal", "type plunder");

@@ -29,6 +29,16 @@ public class TokenTests : GameTest
     }
 
     [Fact]
+    public void WithoutTheNamedTemplatesTheTokenCopiesAnyOneHandedScrapAndIsHeldInOneHand()
+    {
+        Object.Destroy(TokenRegistry.Prefab);
+        Network.NetworkConfig.Prefabs.Prefabs.RemoveAll(p => p.Prefab.name is "Cookie mold pan" or "Apparatus" or "Large axle");
+        TokenRegistry.BuildPrefab();
+        Assert.Contains("built from \"Gold bar\"", Output);
+        Assert.False(TokenRegistry.Item.twoHanded);
+    }
+
+    [Fact]
     public void TheDropRollIsCappedAndHeldBackWhileTheShopIsOpen()
     {
         Plugin.TargetDaysPerDrop.Value = 0f; // every scrap item rolls a token
@@ -103,5 +113,9 @@ public class TokenTests : GameTest
         Do("grab", "frames 1");
         Assert.Equal(new Vector3(0f, 1.2f, 0.55f).ToString(), model.position.ToString());
         Assert.Equal(1f, (model.rotation * Vector3.up).y, 3);
+
+        token.isPocketed = true;
+        Do("frames 1");
+        Assert.False(token.GetComponentInChildren<Light>(true).enabled);
     }
 }
