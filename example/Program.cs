@@ -28,7 +28,7 @@ public class Host
     private readonly bool _modMenu;
 
     /// <summary>Sets up the game up to a started round, with the plug-in loaded.</summary>
-    public Host(bool modMenu = true, bool load = true)
+    public Host(bool modMenu = true)
     {
         _modMenu = modMenu;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -41,12 +41,12 @@ public class Host
         AddItem("Large axle", true, true, new Vector3(0.2f, 0.2f, 1.2f));
         foreach (string name in new[] { "Flashlight", "Shovel", "Walkie-talkie" })
             AddItem(name, false, false, new Vector3(0.1f, 0.1f, 0.4f));
-        if (load) LoadPlugin();
+        LoadPlugin();
         PlayerLoop.RunFrame();
         StartRound();
     }
 
-    public void LoadPlugin()
+    private void LoadPlugin()
     {
         if (_modMenu) Chainloader.PluginInfos["zenlebex.lethalcompany.modmenu"] = new PluginInfo();
         else Chainloader.PluginInfos.Remove("zenlebex.lethalcompany.modmenu");
