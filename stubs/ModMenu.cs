@@ -10,7 +10,7 @@ namespace ModMenu
     public class MenuControl
     {
         public string Tab, Label, Kind, Note;
-        public bool HostOnly, LocalApply, Tuning;
+        public bool HostOnly, Tuning;
         public string[] Options;
         internal Func<string> Enabled, Current;
         internal Func<string, string> Act;
@@ -50,13 +50,13 @@ namespace ModMenu
 
         public static void Button(string tab, string label, Func<string> press, bool hostOnly = false, bool localApply = false,
             Func<string> enabled = null, string note = null) =>
-            Add(new MenuControl { Tab = tab, Label = label, Kind = "button", HostOnly = hostOnly, LocalApply = localApply, Enabled = enabled, Note = note, Act = _ => press() });
+            Add(new MenuControl { Tab = tab, Label = label, Kind = "button", HostOnly = hostOnly, Enabled = enabled, Note = note, Act = _ => press() });
 
         public static void Toggle(string tab, string label, Func<bool> get, Func<bool, string> set, bool hostOnly = false,
             bool localApply = false, Func<string> enabled = null, string note = null) =>
             Add(new MenuControl
             {
-                Tab = tab, Label = label, Kind = "toggle", HostOnly = hostOnly, LocalApply = localApply, Enabled = enabled, Note = note,
+                Tab = tab, Label = label, Kind = "toggle", HostOnly = hostOnly, Enabled = enabled, Note = note,
                 Current = () => get() ? "on" : "off", Act = _ => set(!get())
             });
 

@@ -116,13 +116,10 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalLightData : MonoBehaviour
     {
-        public float intensity;
-        public LightUnit lightUnit;
-        public bool shadowsEnabled = true;
-        public void SetIntensity(float value, LightUnit unit) { intensity = value; lightUnit = unit; }
+        public void SetIntensity(float value, LightUnit unit) { }
         public void SetRange(float range) => GetComponent<Light>().range = range;
         public void SetColor(Color color, float colorTemperature = -1f) => GetComponent<Light>().color = color;
-        public void EnableShadows(bool enabled) => shadowsEnabled = enabled;
+        public void EnableShadows(bool enabled) { }
     }
 }
 
