@@ -112,10 +112,14 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = null;
         }
 
+        /// <summary>Uses up the held item: the host destroys it, and a client asks the host to.</summary>
         public void DespawnHeldObject()
         {
-            if (currentlyHeldObjectServer != null) UnityEngine.Object.Destroy(currentlyHeldObjectServer.gameObject);
+            GrabbableObject item = currentlyHeldObjectServer;
             currentlyHeldObjectServer = null;
+            if (item == null) return;
+            if (IsServer) UnityEngine.Object.Destroy(item.gameObject);
+            else NetworkManager.Singleton.Transport?.Despawn(item.NetworkObject.NetworkObjectId);
         }
     }
 }

@@ -177,6 +177,7 @@ namespace UnityEngine
         {
             foreach (GameObject g in Tree().ToList())
             {
+                foreach (Behaviour b in g.components.OfType<Behaviour>().ToList()) b.Destroyed();
                 g.destroyed = true;
                 foreach (Component c in g.components) c.destroyed = true;
                 Live.Remove(g);
@@ -212,6 +213,12 @@ namespace UnityEngine
             if (_awoken || !gameObject.activeInHierarchy) return;
             _awoken = true;
             Send("Awake");
+        }
+
+        /// <summary>OnDestroy, for a behaviour that has had its Awake.</summary>
+        internal void Destroyed()
+        {
+            if (_awoken && !destroyed) Send("OnDestroy");
         }
 
         internal void Send(string message)

@@ -66,7 +66,7 @@ public class ClientTests : GameTest
 
         Do("use");
         Assert.Single(SentTo("Activate"));
-        Assert.Empty(Host.Tokens);
+        Assert.Null(Game.Player.currentlyHeldObjectServer);
         Assert.False(State.Active);
 
         DeliverState(true, 0);
