@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using HarmonyLib;
 using ModMenu;
 using TMPro;
 using Unity.Netcode;
@@ -13,8 +14,8 @@ using UnityEngine.InputSystem;
 namespace PirateShopAccess.Example;
 
 /// <summary>
-/// Plays the game's part: a hosted game with the plug-in loaded as BepInEx does, then a player's
-/// actions, one command a line.
+/// Plays the game's part: a hosted game, or a client joined to one, with the plug-in loaded as
+/// BepInEx does, then a player's actions, one command a line.
 /// </summary>
 public class Host
 {
@@ -27,12 +28,16 @@ public class Host
     public readonly Dictionary<string, Item> Items = new();
     private readonly bool _modMenu;
 
-    /// <summary>Sets up the game up to a started round, with the plug-in loaded.</summary>
-    public Host(bool modMenu = true)
+    /// <summary>
+    /// Sets up the game up to a started round, with the plug-in loaded: hosted, and open to one more
+    /// player on a port other than 0, or joined to the host on that port.
+    /// </summary>
+    public Host(bool modMenu = true, int port = 0, bool join = false)
     {
         _modMenu = modMenu;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        Network.StartHost();
+        Network.Port = port;
+        if (join) Network.StartClient(); else Network.StartHost();
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         // Vanilla items, kept inactive like assets: one- and two-handed scrap, then store items.
         AddItem("Cookie mold pan", true, false, new Vector3(0.3f, 0.05f, 0.3f));
@@ -57,7 +62,8 @@ public class Host
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        go.AddComponent<NetworkObject>();
+        // Each vanilla prefab has a hash of its own, the same in every process.
+        AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash").SetValue(go.AddComponent<NetworkObject>(), (uint)Items.Count + 1);
         go.AddComponent<AudioSource>();
         go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };
         go.AddComponent<MeshRenderer>();
@@ -104,8 +110,9 @@ public class Host
             allKeywords = new[] { new TerminalKeyword { word = "store", specialKeywordResult = StoreNode } }
         };
 
-        Player = new GameObject("Host player").AddComponent<PlayerControllerB>();
-        Player.playerUsername = "Host";
+        Player = new GameObject("Player").AddComponent<PlayerControllerB>();
+        Player.playerUsername = Network.IsServer ? "Host" : "Crewmate";
+        Player.actualClientId = Network.LocalClientId;
         Player.localItemHolder = Child(Player.transform, "LocalItemHolder", new Vector3(0.2f, 1.3f, 0.5f));
         Player.gameplayCamera = Child(Player.transform, "Camera", new Vector3(0f, 1.6f, 0f)).gameObject.AddComponent<Camera>();
         Player.thisPlayerModelArms = Child(Player.transform, "Arms", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
@@ -136,6 +143,8 @@ public class Host
         GrabbableObject held = Player.currentlyHeldObjectServer;
         switch (w.FirstOrDefault())
         {
+            case "land" or "leave" or "save" when !Network.IsServer:
+                return $"Only the host can {w[0]}.";
             case "land" when int.TryParse(arg, out int n) && n >= 0:
                 Round.inShipPhase = false;
                 Round.shipHasLanded = true;
@@ -243,7 +252,8 @@ public class Host
 
     public static void Main(string[] args)
     {
-        var host = new Host(modMenu: !args.Contains("--no-modmenu"));
+        int port = Option(args, "--port"), join = Option(args, "--join");
+        var host = new Host(modMenu: !args.Contains("--no-modmenu"), port: join > 0 ? join : port, join: join > 0);
         Console.WriteLine("Ready. Commands: land N, grab, use, drop, frames N, look, terminal, type TEXT, enter, key up|down|left|right|space|backspace, quit, menu [N [VALUE]], save, leave, exit");
         string? line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "exit")
@@ -254,5 +264,12 @@ public class Host
             if (error != null) Console.WriteLine(error);
             host.Show();
         }
+    }
+
+    /// <summary>The number after the named option, or 0.</summary>
+    private static int Option(string[] args, string name)
+    {
+        int i = Array.IndexOf(args, name);
+        return i >= 0 && i + 1 < args.Length && int.TryParse(args[i + 1], out int n) ? n : 0;
     }
 }
