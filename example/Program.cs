@@ -10,6 +10,7 @@ using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Video;
 
 namespace PirateShopAccess.Example;
 
@@ -166,6 +167,10 @@ public class Host
             case "drop":
                 Player.DiscardHeldObject();
                 return null;
+            case "pocket":
+                Player.SwitchPocket();
+                PlayerLoop.RunFrame();
+                return null;
             case "frames" when int.TryParse(arg, out int n) && n > 0:
                 for (int i = 0; i < n; i++) PlayerLoop.RunFrame();
                 return null;
@@ -231,7 +236,7 @@ public class Host
             Transform model = token.transform.Find("Model");
             Quaternion r = model.rotation;
             string light = token.GetComponentInChildren<Light>(true).enabled ? "on" : "off";
-            Console.WriteLine($"Token {(token.isHeld ? "held" : "lying")}: model at {model.position}, facing {r * Vector3.forward}, up {r * Vector3.up}, light {light}");
+            Console.WriteLine($"Token {(token.isPocketed ? "pocketed" : token.isHeld ? "held" : "lying")}: model at {model.position}, facing {r * Vector3.forward}, up {r * Vector3.up}, light {light}");
             Material[] slots = token.mainObjectRenderer.sharedMaterials;
             for (int i = 0; i < slots.Length; i++)
             {
@@ -242,19 +247,21 @@ public class Host
         }
     }
 
-    /// <summary>What the player sees: the terminal screen while at it, and a banner on screen.</summary>
+    /// <summary>What the player sees: the terminal screen while at it, and a banner or the video popup on screen.</summary>
     public void Show()
     {
         if (Terminal.terminalInUse) Console.WriteLine($"---- terminal ----{Terminal.screenText.text}\n------------------");
         foreach (Canvas banner in UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.name == "PirateShopAccess.Banner"))
             Console.WriteLine("[Banner] " + string.Join(" / ", banner.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text)));
+        foreach (VideoPlayer video in UnityEngine.Object.FindObjectsOfType<VideoPlayer>().Where(v => v.name == "PirateShopAccess.Popup"))
+            Console.WriteLine($"[Popup] playing the video {System.IO.Path.GetFileName(video.url)}");
     }
 
     public static void Main(string[] args)
     {
         int port = Option(args, "--port"), join = Option(args, "--join");
         var host = new Host(modMenu: !args.Contains("--no-modmenu"), port: join > 0 ? join : port, join: join > 0);
-        Console.WriteLine("Ready. Commands: land N, grab, use, drop, frames N, look, terminal, type TEXT, enter, key up|down|left|right|space|backspace, quit, menu [N [VALUE]], save, leave, exit");
+        Console.WriteLine("Ready. Commands: land N, grab, use, drop, pocket, frames N, look, terminal, type TEXT, enter, key up|down|left|right|space|backspace, quit, menu [N [VALUE]], save, leave, exit");
         string? line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "exit")
         {

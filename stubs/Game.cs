@@ -88,6 +88,7 @@ namespace GameNetcodeStuff
         public SkinnedMeshRenderer thisPlayerModelArms, thisPlayerModel;
         public Camera gameplayCamera;
         public GrabbableObject currentlyHeldObjectServer;
+        private GrabbableObject _pocketed;
 
         public void GrabObject(GrabbableObject item)
         {
@@ -96,6 +97,14 @@ namespace GameNetcodeStuff
             item.parentObject = localItemHolder;
             currentlyHeldObjectServer = item;
             item.GrabItem();
+        }
+
+        /// <summary>Puts the held item into the pocket, still held, and takes out what was in it.</summary>
+        public void SwitchPocket()
+        {
+            (currentlyHeldObjectServer, _pocketed) = (_pocketed, currentlyHeldObjectServer);
+            if (_pocketed != null) _pocketed.isPocketed = true;
+            if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.isPocketed = false;
         }
 
         public void ActivateHeldItem() => currentlyHeldObjectServer.ItemActivate(true, true);

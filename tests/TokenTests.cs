@@ -1,8 +1,10 @@
+using System.IO;
 using System.Linq;
 using HarmonyLib;
 using PirateShopAccess.Example;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Video;
 using Xunit;
 
 namespace PirateShopAccess.Tests;
@@ -69,6 +71,22 @@ public class TokenTests : GameTest
     }
 
     [Fact]
+    public void WithTheVideoBesideThePlugInTheFirstPickupPlaysItInsteadOfTheBanner()
+    {
+        File.WriteAllText(Popup.FilePath, "");
+        try
+        {
+            SpawnToken();
+            Do("grab");
+            Assert.Equal(Popup.FilePath, Object.FindObjectsOfType<VideoPlayer>().Single().url);
+            Assert.DoesNotContain(Object.FindObjectsOfType<Canvas>(), c => c.name == "PirateShopAccess.Banner");
+            Do("frames 1");
+            Assert.Empty(Object.FindObjectsOfType<VideoPlayer>());
+        }
+        finally { File.Delete(Popup.FilePath); }
+    }
+
+    [Fact]
     public void UsingATokenOpensTheShopForTodayAndSendsTheState()
     {
         SpawnToken();
@@ -114,8 +132,9 @@ public class TokenTests : GameTest
         Assert.Equal(new Vector3(0f, 1.2f, 0.55f).ToString(), model.position.ToString());
         Assert.Equal(1f, (model.rotation * Vector3.up).y, 3);
 
-        token.isPocketed = true;
-        Do("frames 1");
+        Do("pocket");
         Assert.False(token.GetComponentInChildren<Light>(true).enabled);
+        Do("pocket");
+        Assert.True(token.GetComponentInChildren<Light>(true).enabled);
     }
 }
