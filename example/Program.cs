@@ -113,7 +113,6 @@ public class Host
 
         Player = new GameObject("Player").AddComponent<PlayerControllerB>();
         Player.playerUsername = Network.IsServer ? "Host" : "Crewmate";
-        Player.actualClientId = Network.LocalClientId;
         Player.localItemHolder = Child(Player.transform, "LocalItemHolder", new Vector3(0.2f, 1.3f, 0.5f));
         Player.gameplayCamera = Child(Player.transform, "Camera", new Vector3(0f, 1.6f, 0f)).gameObject.AddComponent<Camera>();
         Player.thisPlayerModelArms = Child(Player.transform, "Arms", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();

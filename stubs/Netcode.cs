@@ -286,8 +286,9 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
-            Sent.Add((name, clientIds.ToArray(), writer.ToArray()));
-            NetworkManager.Singleton?.Transport?.SendNamed(name, clientIds, writer.ToArray());
+            byte[] bytes = writer.ToArray();
+            Sent.Add((name, clientIds.ToArray(), bytes));
+            NetworkManager.Singleton?.Transport?.SendNamed(name, clientIds, bytes);
         }
 
         /// <summary>Hands an incoming named message to its handler; false when none is registered.</summary>
