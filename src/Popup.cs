@@ -196,6 +196,8 @@ internal static class Popup
             player.url = path;
             player.renderMode = VideoRenderMode.RenderTexture;
             player.targetTexture = texture;
+            // A video of another shape fits inside the texture with bars too, rather than being cropped.
+            player.aspectRatio = VideoAspectRatio.FitInside;
             player.audioOutputMode = VideoAudioOutputMode.AudioSource;
             // Sound goes through the AudioSource so PopupVolume applies.
             player.controlledAudioTrackCount = 1;
@@ -223,7 +225,7 @@ internal static class Popup
 
     private static void Finish(GameObject root, RenderTexture? texture)
     {
-        if (texture != null) texture.Release();
+        if (texture != null) { texture.Release(); UnityEngine.Object.Destroy(texture); }
         if (root != null) UnityEngine.Object.Destroy(root);
         // Clearing this lets the next reveal play again.
         _current = null;

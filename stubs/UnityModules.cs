@@ -57,6 +57,7 @@ namespace UnityEngine.Video
     public enum VideoSource { VideoClip, Url }
     public enum VideoRenderMode { RenderTexture }
     public enum VideoAudioOutputMode { None, AudioSource }
+    public enum VideoAspectRatio { FitHorizontally, FitInside }
 
     /// <summary>Decodes nothing: Prepare raises prepareCompleted, and Play reaches the end on the next frame.</summary>
     public class VideoPlayer : Behaviour
@@ -71,6 +72,7 @@ namespace UnityEngine.Video
         public string url;
         public VideoRenderMode renderMode;
         public RenderTexture targetTexture;
+        public VideoAspectRatio aspectRatio;
         public VideoAudioOutputMode audioOutputMode;
         public ushort controlledAudioTrackCount;
         public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
