@@ -176,7 +176,7 @@ internal static class Plunder
             e.Blocked = null;
             if (e.Picked) continue;
             // The first matching reason wins, so the pick cap hides all the others.
-            if (count >= MaxPicks) e.Blocked = "12 picked";
+            if (count >= MaxPicks) e.Blocked = $"{MaxPicks} picked";
             else if (e.Kind == Kind.Item && t.vehicleInDropship) e.Blocked = "Cruiser on the way";
             else if (e.Kind == Kind.Item && items >= space) e.Blocked = "drop ship full";
             else if (e.Kind == Kind.Unlockable && !ready) e.Blocked = "wait until the ship is still";
@@ -320,20 +320,18 @@ internal static class Plunder
 
         Plugin.Log.LogInfo($"Pirate Shop: plundered {used.Count}: {string.Join(", ", used)}");
 
-        // Kept because Close clears _terminal.
-        var terminal = t;
         Close(reloadStore: false);
         var msg = new StringBuilder("\n\nPIRATE SHOP: PLUNDERED\n\n");
         foreach (var n in used) msg.Append("* ").Append(n).Append('\n');
-        if (goods.Count > 0) msg.Append($"\nItems arrive on the drop ship ({terminal.numberOfItemsInDropship} on route).\n");
+        if (goods.Count > 0) msg.Append($"\nItems arrive on the drop ship ({t.numberOfItemsInDropship} on route).\n");
         // The placement hint appears only when an unlockable was actually taken.
         if (used.Any(n => picks.Any(p => p.Name == n && p.Kind == Kind.Unlockable)))
             msg.Append("Press B to move and place objects in the ship.\n");
         msg.Append('\n');
-        ModifyingText(terminal) = true;
-        terminal.screenText.text = msg.ToString();
-        terminal.currentText = terminal.screenText.text;
-        terminal.textAdded = 0;
+        ModifyingText(t) = true;
+        t.screenText.text = msg.ToString();
+        t.currentText = t.screenText.text;
+        t.textAdded = 0;
     }
 }
 
