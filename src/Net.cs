@@ -92,9 +92,7 @@ namespace PirateShopAccess
                 Plugin.Log.LogWarning("Pirate token reveal: picked up a token that isn't spawned on the network.");
                 return;
             }
-            ulong id = netObj.NetworkObjectId;
-            string name = finder ?? "";
-            SendToHost(MsgFound, w => { w.WriteValueSafe(id); w.WriteValueSafe(name); });
+            SendToHost(MsgFound, w => { w.WriteValueSafe(netObj.NetworkObjectId); w.WriteValueSafe(finder ?? ""); });
         }
 
         static void HostFound(PirateTokenItem token, string finder)
@@ -130,12 +128,9 @@ namespace PirateShopAccess
             string[] keys = State.Used.ToArray();
             using (var writer = new FastBufferWriter(256, Allocator.Temp, 64 << 10))
             {
-                bool active = State.Active;
-                writer.WriteValueSafe(in active);
-                int day = State.ActivationDay;
-                writer.WriteValueSafe(in day);
-                int count = keys.Length;
-                writer.WriteValueSafe(in count);
+                writer.WriteValueSafe(State.Active);
+                writer.WriteValueSafe(State.ActivationDay);
+                writer.WriteValueSafe(keys.Length);
                 foreach (string k in keys)
                     writer.WriteValueSafe(k);
                 nm.CustomMessagingManager.SendNamedMessage(MsgState, recipients, writer, NetworkDelivery.ReliableFragmentedSequenced);
@@ -173,7 +168,7 @@ namespace PirateShopAccess
         static void OnFound(ulong sender, FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong netId);
-            reader.ReadValueSafe(out string client);
+            reader.ReadValueSafe(out string clientName);
             NetworkManager nm = NetworkManager.Singleton;
             if (nm == null || nm.SpawnManager == null || !nm.SpawnManager.SpawnedObjects.TryGetValue(netId, out NetworkObject netObj))
                 return;
@@ -182,7 +177,7 @@ namespace PirateShopAccess
             if (token == null) return;
             StartOfRound round = StartOfRound.Instance;
             PlayerControllerB finder = round != null ? round.allPlayerScripts.FirstOrDefault(x => x != null && x.actualClientId == sender && (x.isPlayerControlled || x.isPlayerDead)) : null;
-            HostFound(token, finder != null ? finder.playerUsername : client);
+            HostFound(token, finder != null ? finder.playerUsername : clientName);
         }
 
         static void OnReveal(ulong sender, FastBufferReader reader)
