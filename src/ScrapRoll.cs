@@ -48,8 +48,7 @@ namespace PirateShopAccess
                 int spawned = 0;
                 for (int i = 0; i < rolls; i++)
                 {
-                    double d = Rng.NextDouble();
-                    if (d < p)
+                    if (Rng.NextDouble() < p)
                         spawned++;
                 }
                 spawned = Math.Min(spawned, Math.Max(0, Plugin.MaxPerDay.Value));
@@ -59,8 +58,8 @@ namespace PirateShopAccess
 
                 for (int i = 0; i < spawned && grabbables.Count > 0; i++)
                 {
-                    GrabbableObject host = grabbables[Rng.Next(grabbables.Count)];
-                    TokenRegistry.TrySpawn(host.transform.position + Vector3.up * 0.25f);
+                    GrabbableObject scrap = grabbables[Rng.Next(grabbables.Count)];
+                    TokenRegistry.TrySpawn(scrap.transform.position + Vector3.up * 0.25f);
                 }
             }
             catch (Exception e)
