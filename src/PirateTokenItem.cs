@@ -76,12 +76,12 @@ public class PirateTokenItem : GrabbableObject
             else
             {
                 // On the floor it hovers a little above its resting point, bobs and spins.
-                float floor    = Plugin.TokenSize.Value * 0.5f;
+                float halfSize = Plugin.TokenSize.Value * 0.5f;
                 bool  onGround = hasHitGround && reachedFloorTarget && !isHeld;
                 // With TokenSize 0.2, the lift is 0.1 + 0.1 − verticalOffset above the resting
                 // point.
                 float lift     = onGround
-                    ? floor + TokenRegistry.HoverGap - itemProperties.verticalOffset
+                    ? halfSize + TokenRegistry.HoverGap - itemProperties.verticalOffset
                     : 0f;
 
                 Vector3 rest = transform.position + Vector3.up * lift;
@@ -96,7 +96,7 @@ public class PirateTokenItem : GrabbableObject
 
                 // The collider follows the resting point, not the bob, so it only
                 // moves when the token does.
-                if (_collider != null & onGround)
+                if (_collider != null && onGround)
                 {
                     // With TokenSize 0.2, the box is 0.28 on each side, and its centre sits 0.04
                     // above the rest point.
@@ -106,7 +106,7 @@ public class PirateTokenItem : GrabbableObject
                     if ((_collider.center - abovePoint).sqrMagnitude > 1e-6f)
                     {
                         _collider.center = abovePoint;
-                        _collider.size   = Vector3.one * (2f * floor + 0.08f);
+                        _collider.size   = Vector3.one * (2f * halfSize + 0.08f);
                     }
                 }
             }
