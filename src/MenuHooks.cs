@@ -20,7 +20,7 @@ namespace PirateShopAccess
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Register()
         {
-            var targets = new[] { 15f, 45f, 90f };
+            var targets = new[] { 15f, Plugin.DefaultTargetDays, 90f };
             MenuApi.Choice(Tab, "Target days per drop", new[] { "15", "45 (default)", "90" },
                 i =>
                 {
