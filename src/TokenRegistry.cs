@@ -198,12 +198,12 @@ internal static class TokenRegistry
         model.transform.localScale = Vector3.one
             * (Plugin.TokenSize.Value / ModelBuiltSize);
 
-        Bounds wb = LocalBounds(go.transform, model);
-        // The model is centred on the item's origin. The bounds are then measured again, so wb's
+        Bounds modelBounds = LocalBounds(go.transform, model);
+        // The model is centred on the item's origin. The bounds are then measured again, so their
         // centre is about zero.
-        model.transform.localPosition = -wb.center;
+        model.transform.localPosition = -modelBounds.center;
 
-        wb = LocalBounds(go.transform, model);
+        modelBounds = LocalBounds(go.transform, model);
 
         // The children get the item's layer, so layer-based raycasts and culling treat the model
         // as the item.
@@ -211,9 +211,9 @@ internal static class TokenRegistry
             child.gameObject.layer = go.layer;
 
         var collider = go.AddComponent<BoxCollider>();
-        collider.center = wb.center;
+        collider.center = modelBounds.center;
         // Every side is at least 0.05, so even a flat model keeps a box that can be hit.
-        collider.size   = Vector3.Max(wb.size, Vector3.one * 0.05f);
+        collider.size   = Vector3.Max(modelBounds.size, Vector3.one * 0.05f);
 
         var templateScan = templateItem.GetComponentInChildren<ScanNodeProperties>(true);
         if (templateScan != null)
@@ -273,7 +273,7 @@ internal static class TokenRegistry
 
         // axis is the thin side after the turn above. A 0.04-thick token gives at least 0.03, and
         // the template's offset is never lowered.
-        Item.verticalOffset      = Mathf.Max(Item.verticalOffset, wb.size[axis] / 2f + .01f);
+        Item.verticalOffset      = Mathf.Max(Item.verticalOffset, modelBounds.size[axis] / 2f + .01f);
         Item.requiresBattery    = false;
         Item.isConductiveMetal  = false;
         Item.isDefensiveWeapon  = false;
@@ -308,7 +308,7 @@ internal static class TokenRegistry
         nm.AddNetworkPrefab(go);
 
         Plugin.Log.LogInfo($"Pirate Shop: token item built from \"{templateItem.itemProperties.itemName}\" "
-                         + $"(thin axis {"XYZ"[axis]}, size {wb.size.x:F2} x {wb.size.y:F2} x {wb.size.z:F2}).");
+                         + $"(thin axis {"XYZ"[axis]}, size {modelBounds.size.x:F2} x {modelBounds.size.y:F2} x {modelBounds.size.z:F2}).");
     }
 
     private static void AddGlowLight(GameObject go)
